@@ -50,7 +50,7 @@ namespace PocketCalc
         /// <summary>
         /// Same order as Glass: normal, mouseover, pressed, label.
         /// </summary>
-        static readonly Color[] Equals_ = { Accent, new Color32(255, 174, 128, 255),
+        static readonly Color[] EqualsKey = { Accent, new Color32(255, 174, 128, 255),
             new Color32(226, 128, 76, 255), AccentInk };
         static readonly Color[] ClearKey = { new Color32(253, 110, 80, 70), new Color32(253, 110, 80, 108),
             new Color32(253, 110, 80, 46), new Color32(255, 222, 210, 255) };
@@ -305,7 +305,7 @@ namespace PocketCalc
 
             NewButton(template, rect, new Vector2(Left, bottom), new Vector2(wideW, RowHeight), "0", 20, Glass, () => calc.Press('0'));
             NewButton(template, rect, new Vector2(Left + 2 * KeyStep, bottom), new Vector2(Key, RowHeight), ".", 20, Glass, () => calc.Press('.'));
-            NewButton(template, rect, new Vector2(Left + 3 * KeyStep, bottom), new Vector2(Key, RowHeight), "=", 22, Equals_, calc.Enter);
+            NewButton(template, rect, new Vector2(Left + 3 * KeyStep, bottom), new Vector2(Key, RowHeight), "=", 22, EqualsKey, calc.Enter);
 
             // Built hidden; Update shows it.
             win.SetActive(false);
