@@ -229,12 +229,12 @@ namespace PocketCalc
             Transform net = st.Find("power-network-desc");
             // Templates are taken from the source window, because the clone's copies of these
             // children are destroyed below.
-            Text l1 = net.Find("desc-group/label-1").GetComponent<Text>();
-            Text l2 = net.Find("desc-group/value-1").GetComponent<Text>();
+            Text labelTpl = net.Find("desc-group/label-1").GetComponent<Text>();
+            Text valueTpl = net.Find("desc-group/value-1").GetComponent<Text>();
 
             // The keypad keys are clones of one of the window's own buttons.
-            Transform rr = st.Find("ray-receiver");
-            GameObject template = rr.Find("switch-button-1").gameObject;
+            Transform receiver = st.Find("ray-receiver");
+            GameObject template = receiver.Find("switch-button-1").gameObject;
 
             // Cloned beside the source, under the same parent, so it sits on the same canvas.
             win = Instantiate(st.gameObject, st.parent, false);
@@ -275,9 +275,9 @@ namespace PocketCalc
 
             // Positions are inside the card: x 10 with width 244 ends at 254, 10 short of the
             // card's 264 edge.
-            topText = NewText(l1, card.transform, new Vector2(Left - 10, -4), new Vector2(244, 18));
+            topText = NewText(labelTpl, card.transform, new Vector2(Left - 10, -4), new Vector2(244, 18));
             topText.fontSize = 13;
-            mainText = NewText(l2, card.transform, new Vector2(Left - 10, -24), new Vector2(244, 38));
+            mainText = NewText(valueTpl, card.transform, new Vector2(Left - 10, -24), new Vector2(244, 38));
             mainText.color = Ink;
             // Forces ShowState to write both texts on the first open.
             lastShown = lastTop = null;
