@@ -140,8 +140,8 @@ namespace PocketCalc
         private void Operator(char c)
         {
             Error = null;
-            char last = typed.Length > 0 ? typed[typed.Length - 1] : '\0';
-            if (c == '-' && (last == '*' || last == '/'))
+            char lastChar = typed.Length > 0 ? typed[typed.Length - 1] : '\0';
+            if (c == '-' && (lastChar == '*' || lastChar == '/'))
             {
                 if (typed.Length < MaxLength) typed += c;
                 return;
